@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Velriro.PatchManager.Client.Services;
 using Velriro.PatchManager.Shared.Exceptions;
 using Velriro.PatchManager.Shared.Models;
-using Velriro.PatchManager.Shared.Packaging;
 using Velriro.PatchManager.Shared.Security;
 using Microsoft.Extensions.Logging;
 

@@ -2,10 +2,9 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Xml.Serialization;
-using Velriro.PatchManager.Shared.Constants;
+using static Velriro.PatchManager.Shared.Constants;
 using Velriro.PatchManager.Shared.Core;
 using Velriro.PatchManager.Shared.Exceptions;
-using Velriro.PatchManager.Shared.Logging;
 using Velriro.PatchManager.Shared.Models;
 using Microsoft.Extensions.Logging;
 namespace Velriro.PatchManager.Client.Core;
@@ -83,13 +82,15 @@ public sealed partial class PatchEngine : IDisposable
                 // Stop all module services and terminate processes before patching
                 progress?.Report(PatchProgress.Create("Stopping all services...", 20));
                 _patchLogger.LogInfo("STEP 3: STOPPING ALL SERVICES BEFORE PATCHING...");
-                var stoppedServices = await StopAllServicesForModulesAsync(validModules);
+                var stoppedServices = await StopAllServicesForModulesAsync(validModules,
+                    new Progress<string>(msg => progress?.Report(PatchProgress.Create(msg, 20))));
 
                 progress?.Report(PatchProgress.Create("Terminating processes...", 25));
                 _patchLogger.LogInfo("STEP 4: TERMINATING ALL PROCESSES BEFORE PATCHING...");
                 // Processes are terminated after services stop. A service that has stopped may
                 // still leave worker processes holding files open.
-                await TerminateAllProcessesForModulesAsync(validModules);
+                await TerminateAllProcessesForModulesAsync(validModules,
+                    new Progress<string>(msg => progress?.Report(PatchProgress.Create(msg, 25))));
 
                 // Create backup if requested
                 BackupInfo backupInfo = null;
@@ -275,7 +276,8 @@ public sealed partial class PatchEngine : IDisposable
                 {
                     // Services start only after all modules succeed. On the failure paths above,
                     // restarting the services is left to the rollback.
-                    await StartAllServicesForModulesAsync(stoppedServices);
+                    await StartAllServicesForModulesAsync(stoppedServices,
+                        new Progress<string>(msg => progress?.Report(PatchProgress.Create(msg, 92))));
                 }
                 catch (ServiceControlException serviceEx)
                 {

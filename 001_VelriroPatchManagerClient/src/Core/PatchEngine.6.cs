@@ -10,9 +10,7 @@ using Microsoft.Extensions.Logging;
 using Velriro.PatchManager.Shared.Models;
 using Velriro.PatchManager.Shared.Security;
 using Velriro.PatchManager.Shared.Exceptions;
-using Velriro.PatchManager.Shared.Logging;
 using Velriro.PatchManager.Shared.Extensions;
-using Velriro.PatchManager.Shared.Utilities;
 using Velriro.PatchManager.Shared.Core;
 
 namespace Velriro.PatchManager.Client.Core;

@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Velriro.PatchManager.Client.Core.Transactions;
-using Velriro.PatchManager.Client.Core.Installer;
 using Velriro.PatchManager.Shared;
 using Velriro.PatchManager.Shared.Core;
 using Velriro.PatchManager.Shared.Exceptions;

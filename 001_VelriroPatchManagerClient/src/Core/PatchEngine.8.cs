@@ -7,10 +7,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Velriro.PatchManager.Shared.Exceptions;
-using Velriro.PatchManager.Shared.Interfaces;
 using Velriro.PatchManager.Shared.Models;
 using Velriro.PatchManager.Shared.Services;
-using Velriro.PatchManager.Shared.Utilities;
 
 namespace Velriro.PatchManager.Client.Core
 {

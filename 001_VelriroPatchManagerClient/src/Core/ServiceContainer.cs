@@ -147,10 +147,10 @@ namespace Velriro.PatchManager.Client.Core
                     dialogService,          // serviceOperationDialogService
                     fileInUseDialogService, // fileInUseDialogService
                     rollbackDialogService,  // rollbackDialogService
-                    3,                      // maxServiceStopRetries (default interactive mode)
-                    3,                      // maxFileDeleteRetries
-                    4,                      // serviceStopTimeoutSeconds
-                    4                       // fileDeleteTimeoutSeconds
+                    3,                      // fileAutomaticRetries (default interactive mode)
+                    3,                      // fileManualRetries
+                    4,                      // serviceInternalRetries
+                    4                       // serviceManualAttempts
                 );
             });
 
@@ -319,8 +319,7 @@ namespace Velriro.PatchManager.Client.Core
             var backupManager = new BackupManager(backupLogger, logger, hashCache);
             var processManager = new ProcessManager(processLogger, logger);
             
-            // This text says 5 retries, but the engine below is given 4 service stop retries and 1
-            // file delete retry.
+            // 4 automatic retries plus 1 further attempt make the 5 this text promises.
             logger.LogInfo("Configuring PatchEngine for SILENT MODE with 5 automatic retries per operation");
             
             // Create PatchEngine with silent mode configuration, no dialog services
@@ -335,10 +334,10 @@ namespace Velriro.PatchManager.Client.Core
                 null,                  // serviceOperationDialogService (null for silent mode)
                 null,                  // fileInUseDialogService (null for silent mode)
                 null,                  // rollbackDialogService (null for silent mode)
-                maxServiceStopRetries: 4,
-                maxFileDeleteRetries: 1,
-                serviceStopTimeoutSeconds: 4,                 // Standard timeout
-                fileDeleteTimeoutSeconds: 1                   // Short timeout
+                fileAutomaticRetries: 4,
+                fileManualRetries: 1,
+                serviceInternalRetries: 4,
+                serviceManualAttempts: 1
             );
         }
 

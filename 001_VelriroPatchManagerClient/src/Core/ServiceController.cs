@@ -353,7 +353,7 @@ public sealed class ServiceController : IDisposable
             serviceName, operation, stopwatch.Elapsed.TotalSeconds);
         
         // Report timeout through the patch logger
-        _patchLogger.LogError(new TimeoutException($"Service {serviceName} did not reach {targetStatus} status within {timeout.TotalSeconds} seconds"), 
+        _patchLogger.LogError(new System.TimeoutException($"Service {serviceName} did not reach {targetStatus} status within {timeout.TotalSeconds} seconds"), 
             $"Service {operation} timeout");
             
         // Does not re-check after the last sleep, so a service reaching the target just at the

@@ -89,7 +89,7 @@ public sealed class SilentInstaller
             // Step 3: Create PatchEngine in silent mode
             WriteInfo("Initializing silent mode installation with 5 automatic retries per operation...");
 
-            var patchEngine = ServiceContainer.GetPatchEngine(silentMode: true);
+            var patchEngine = ServiceContainer.GetPatchEngine(isSilentMode: true);
             _logger.LogInformation("PatchEngine configured for SILENT MODE operation");
 
             // Step 4: Create progress reporter for console output
@@ -111,8 +111,8 @@ public sealed class SilentInstaller
             // A backup before patching is always requested. A null BackupPath is passed through
             // unchanged, and "Default" is only what the console shows.
             var result = await patchEngine.ApplyPatchStreamingAsync(
-                createBackupBeforePatch: true,
-                backupDirectoryPath: _options.BackupPath,
+                createBackup: true,
+                backupLocation: _options.BackupPath,
                 progress: progress);
 
             // Step 6: Report final result and determine exit code
@@ -456,7 +456,7 @@ public sealed class SilentInstaller
             ExitCodes.PatchApplicationFailed => ("Patch Application Failed - Unable to apply patch", false),
             ExitCodes.ServiceControlFailed => ("Service Control Failed - Unable to stop/start services", false),
             ExitCodes.InsufficientPermissions => ("Insufficient Permissions - Administrator privileges required", false),
-            ExitCodes.OperationCancelled => ("Cancelled - Operation cancelled by user", false),
+            ExitCodes.Cancelled => ("Cancelled - Operation cancelled by user", false),
             ExitCodes.InsufficientDiskSpace => ("Insufficient Disk Space - Not enough disk space for backup or patch", false),
             ExitCodes.RollbackFailed => ("Rollback Failed - Patch failed AND rollback failed", false),
             _ => ($"Unknown Exit Code - {exitCode}", false)

@@ -1,3 +1,4 @@
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using System;
@@ -205,6 +206,41 @@ namespace Velriro.PatchManager.Client.ViewModels
                 return !string.Equals(stringValue, paramValue, StringComparison.OrdinalIgnoreCase);
             }
             return true;
+        }
+
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return BindingOperations.DoNothing;
+        }
+    }
+
+    public class BoolToIconConverter : IValueConverter
+    {
+        public static readonly BoolToIconConverter Instance = new();
+
+        public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            // Icon-font glyphs: a check mark for true, a cross otherwise.
+            return value is true ? "\uE73E" : "\uE711";
+        }
+
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return BindingOperations.DoNothing;
+        }
+    }
+
+    public class StringEqualsConverter : IValueConverter
+    {
+        public static readonly StringEqualsConverter Instance = new();
+
+        /// <summary>
+        /// The inverse of StringNotEqualsConverter: true only when both are strings that are equal,
+        /// ignoring case.
+        /// </summary>
+        public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return !(bool)StringNotEqualsConverter.Instance.Convert(value, targetType, parameter, culture);
         }
 
         public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

@@ -89,16 +89,6 @@ public class LogEntry : ReactiveObject
 }
 
 /// <summary>
-/// Represents individual step progress within a module
-/// </summary>
-public enum ModuleStepType
-{
-    StopService,
-    ApplyPatch,
-    StartService
-}
-
-/// <summary>
 /// Represents a step progress within a module installation
 /// </summary>
 public class ModuleStepProgress : ReactiveObject

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Velriro.PatchManager.Client.Core;
 using Velriro.PatchManager.Client.Services;
-using Velriro.PatchManager.Client.Managers;
 using Velriro.PatchManager.Shared.Models;
 using ReactiveUI;
 

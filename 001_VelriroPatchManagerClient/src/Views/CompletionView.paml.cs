@@ -23,24 +23,10 @@ using Velriro.PatchManager.Client.ViewModels;
 /// Code-behind only; every value shown comes from bindings resolved at runtime, as compiled
 /// bindings are off.
 /// </summary>
-public class CompletionView : UserControl
+public partial class CompletionView : UserControl
 {
     public CompletionView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// Passing false skips loading the paired XAML, leaving the control with no content; the
-    /// parameterless constructor always loads it.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (!loadXaml)
-        {
-            return;
-        }
-
-        AvaloniaXamlLoader.Load(this);
     }
 }

@@ -10,7 +10,7 @@ namespace Velriro.PatchManager.Client.Views {
     /// Window result is a bool: true when Retry fires, false when Cancel fires;
     /// ShowDialog&lt;bool&gt; callers get that value.
     /// </summary>
-    public class FileInUseDialog : ReactiveWindow<FileInUseDialogViewModel> {
+    public partial class FileInUseDialog : ReactiveWindow<FileInUseDialogViewModel> {
         public FileInUseDialog() {
             this.InitializeComponent();
 
@@ -29,14 +29,6 @@ namespace Velriro.PatchManager.Client.Views {
                         .DisposeWith(disposables);
                 }
             });
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace Velriro.PatchManager.Client.Views
 {
-    public class MainWindow : Window
+    public partial class MainWindow : Window
     {
         private bool _bypassClosingCheck = false;
 
@@ -306,12 +306,6 @@ namespace Velriro.PatchManager.Client.Views
                     WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 }
             }
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
         }
     }
 }

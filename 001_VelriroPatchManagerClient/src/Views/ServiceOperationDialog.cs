@@ -7,7 +7,7 @@ using System.Reactive.Disposables;
 
 namespace Velriro.PatchManager.Client.Views
 {
-    public class ServiceOperationDialog : ReactiveWindow<ServiceOperationDialogViewModel>
+    public partial class ServiceOperationDialog : ReactiveWindow<ServiceOperationDialogViewModel>
     {
         public ServiceOperationDialog()
         {
@@ -26,14 +26,6 @@ namespace Velriro.PatchManager.Client.Views
                     ViewModel.CancelCommand.Subscribe(_ => Close(false)).DisposeWith(disposables);
                 }
             });
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }
