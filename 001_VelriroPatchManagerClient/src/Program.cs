@@ -14,6 +14,11 @@ namespace Velriro.PatchManager.Client
         public static int Main(string[] args)
         {
             var options = CommandLineOptions.Parse(args);
+            if (options.IsValid && options.LogPath != null)
+            {
+                ServiceContainer.Instance.RegisterInstance<IPatchLogger>(new PatchLogger(options.LogPath));
+            }
+
             if (!options.IsValid || options.ShowHelp || options.IsSilentMode)
             {
                 return RunConsole(options);

@@ -68,6 +68,7 @@ public sealed partial class PatchEngine : IDisposable
                 {
                     result.IsSuccess = false;
                     result.Message = "No valid modules found for patching";
+                    result.Errors.Add(new PatchError { ErrorCode = ErrorCodes.ModuleNotFound, Message = result.Message });
                     result.EndTime = DateTime.UtcNow;
                     _patchLogger.LogPatchComplete(false, DateTime.UtcNow - result.StartTime, result);
                     return result;

@@ -30,7 +30,7 @@ public sealed class PatchLogger : IPatchLogger, IDisposable
     /// The directory creation and the file path can throw, for example when access is denied. That
     /// exception escapes the constructor, and no logger exists afterwards.
     /// </summary>
-    public PatchLogger()
+    public PatchLogger(string? logDirectory = null)
     {
         // Generate unique session ID
         _sessionId = Guid.NewGuid().ToString("N")[..8];
@@ -41,10 +41,10 @@ public sealed class PatchLogger : IPatchLogger, IDisposable
         _contextData = new Dictionary<string, object?>();
         _logBuffer = new List<string>();
         
-        // Create log directory in ProgramData for system-wide access
-        var logDirectory = Path.Combine(
+        // Create log directory in ProgramData for system-wide access, unless one is given (/log:)
+        logDirectory ??= Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "VelriroPatchManager", "Logs");
+            "VelriroPatchManager", "Logs", "PatchLogs");
             
         Directory.CreateDirectory(logDirectory);
         

@@ -194,7 +194,7 @@ public sealed class SilentInstaller
                 }
 
                 // Show log location
-                var logDir = Path.Combine(
+                var logDir = _options.LogPath ?? Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     "VelriroPatchManager",
                     "Logs",
@@ -229,7 +229,7 @@ public sealed class SilentInstaller
             }
 
             // Show log location
-            var logDir = Path.Combine(
+            var logDir = _options.LogPath ?? Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "VelriroPatchManager",
                 "Logs",
@@ -275,12 +275,11 @@ public sealed class SilentInstaller
     private int DetermineExitCode(PatchResult result)
     {
         // Check for specific error conditions based on message and errors
-        if (!string.IsNullOrEmpty(result.Message) && result.Message.Contains("AND rollback failed"))
+        if (!string.IsNullOrEmpty(result.Message) && result.Message.Contains("AND rollback failed", StringComparison.OrdinalIgnoreCase))
         {
             // This check runs before any error-code mapping, so a failed rollback outranks every
-            // per-error code. It matches the case-sensitive substring "AND rollback failed" in the
-            // result message. If that message is worded differently, this path is lost and the
-            // result falls to the mappings below.
+            // per-error code. It matches the substring "AND rollback failed" in the result message,
+            // ignoring case.
             return ExitCodes.RollbackFailed;
         }
 
@@ -335,7 +334,7 @@ public sealed class SilentInstaller
             WriteInfo($"  Files backed up: {result.BackupInfo.BackedUpFiles.Count}");
         }
 
-        var logDir = Path.Combine(
+        var logDir = _options.LogPath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "VelriroPatchManager",
             "Logs",
