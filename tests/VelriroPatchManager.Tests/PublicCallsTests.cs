@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Velriro.PatchManager.Client.Core;
@@ -56,6 +57,66 @@ public class PublicCallsTests
         Assert.Contains(log, line => line.Contains("Summary Report:"));
         Assert.Equal(log.TakeLast(20), printed.SkipWhile(line => !line.StartsWith("--- Log File Sample")).Skip(1)
             .TakeWhile(line => line != "--- End of Log File Sample ---"));
+    }
+
+    [Fact]
+    public async Task ApplyPatchAsync_AppliesTheSamplePackageGivenAsBytesWithItsFolderEntries()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var install = Path.Combine(root, "install", "FTK");
+        var key = Path.Combine(root, "registry", "HKEY_LOCAL_MACHINE", "SOFTWARE", "Velriro", "FTK");
+        Directory.CreateDirectory(install);
+        Directory.CreateDirectory(key);
+        Directory.CreateDirectory(Path.Combine(root, "services"));
+        foreach (var file in Directory.GetFiles(Path.Combine(Sample, "install", "FTK")))
+        {
+            File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
+        }
+        File.WriteAllText(Path.Combine(key, "values.json"), JsonSerializer.Serialize(new { InstallDir = install, Version = "8.5.5.0" }));
+        File.WriteAllText(Path.Combine(root, "services", "SampleModuleService.json"), """{ "status": "Running", "canStop": true }""");
+        Environment.SetEnvironmentVariable("REGISTRY_STUB_ROOT", Path.Combine(root, "registry"));
+        Environment.SetEnvironmentVariable("SERVICES_STUB_ROOT", Path.Combine(root, "services"));
+
+        using var engine = ServiceContainer.GetPatchEngine(isSilentMode: true);
+        var result = await engine.ApplyPatchAsync(ZipWithFolderEntries(Path.Combine(Sample, "patch")), backupLocation: Path.Combine(root, "backup"));
+
+        Assert.True(result.IsSuccess, result.Message);
+        Assert.False(File.Exists(Path.Combine(install, "legacy.dll")));
+        foreach (var file in new[] { "hotfix.dll", "settings.cfg", Path.Combine("plugins", "one.dll") })
+        {
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Sample, "patch", "files", "FTK", file)), File.ReadAllBytes(Path.Combine(install, file)));
+        }
+        Assert.Equal("8.5.6.1", JsonDocument.Parse(File.ReadAllText(Path.Combine(key, "values.json"))).RootElement.GetProperty("Version").GetString());
+        foreach (var file in new[] { "legacy.dll", "settings.cfg" })
+        {
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Sample, "install", "FTK", file)), File.ReadAllBytes(Path.Combine(root, "backup", "files", file)));
+        }
+        Assert.True(File.Exists(Path.Combine(root, "backup", "backup-manifest.json")));
+        Directory.Delete(root, true);
+    }
+
+    /// <summary>
+    /// Zips a folder as `zip -r` does: every folder has an entry of its own.
+    /// </summary>
+    private static byte[] ZipWithFolderEntries(string folder)
+    {
+        var data = new MemoryStream();
+        using (var zip = new ZipArchive(data, ZipArchiveMode.Create))
+        {
+            foreach (var path in Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories))
+            {
+                var name = Path.GetRelativePath(folder, path).Replace('\\', '/');
+                if (Directory.Exists(path))
+                {
+                    zip.CreateEntry(name + "/");
+                }
+                else
+                {
+                    zip.CreateEntryFromFile(path, name);
+                }
+            }
+        }
+        return data.ToArray();
     }
 
     private static string RepoRoot(string dir) =>

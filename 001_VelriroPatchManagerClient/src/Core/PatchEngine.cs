@@ -657,7 +657,7 @@ public sealed partial class PatchEngine : IDisposable
         var files = new Dictionary<string, byte[]>();
         foreach (var entry in archive.Entries)
         {
-            if (entry.FullName.StartsWith("files/"))
+            if (entry.FullName.StartsWith("files/") && !string.IsNullOrEmpty(entry.Name)) // Skip directory entries
             {
                 using var fileStream = entry.Open();
                 using var memoryStream = new MemoryStream();
