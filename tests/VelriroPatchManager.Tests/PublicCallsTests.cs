@@ -12,7 +12,7 @@ namespace Velriro.PatchManager.Tests;
 /// </summary>
 public class PublicCallsTests
 {
-    private static readonly string Sample = Path.Combine(RepoRoot(AppContext.BaseDirectory), "stubs", "sample");
+    private static readonly string Sample = Path.Combine(Installer.Root, "stubs", "sample");
 
     [Fact]
     public async Task ConfigurationManager_LoadsTheSampleSavesItLoadableAndListsEveryProblemOfAnInvalidFile()
@@ -65,17 +65,10 @@ public class PublicCallsTests
         var root = Directory.CreateTempSubdirectory().FullName;
         var install = Path.Combine(root, "install", "FTK");
         var key = Path.Combine(root, "registry", "HKEY_LOCAL_MACHINE", "SOFTWARE", "Velriro", "FTK");
-        Directory.CreateDirectory(install);
-        Directory.CreateDirectory(key);
-        Directory.CreateDirectory(Path.Combine(root, "services"));
-        foreach (var file in Directory.GetFiles(Path.Combine(Sample, "install", "FTK")))
+        foreach (var (name, value) in Installer.SetUpSample(root))
         {
-            File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
+            Environment.SetEnvironmentVariable(name, value);
         }
-        File.WriteAllText(Path.Combine(key, "values.json"), JsonSerializer.Serialize(new { InstallDir = install, Version = "8.5.5.0" }));
-        File.WriteAllText(Path.Combine(root, "services", "SampleModuleService.json"), """{ "status": "Running", "canStop": true }""");
-        Environment.SetEnvironmentVariable("REGISTRY_STUB_ROOT", Path.Combine(root, "registry"));
-        Environment.SetEnvironmentVariable("SERVICES_STUB_ROOT", Path.Combine(root, "services"));
 
         using var engine = ServiceContainer.GetPatchEngine(isSilentMode: true);
         var result = await engine.ApplyPatchAsync(ZipWithFolderEntries(Path.Combine(Sample, "patch")), backupLocation: Path.Combine(root, "backup"));
@@ -118,7 +111,4 @@ public class PublicCallsTests
         }
         return data.ToArray();
     }
-
-    private static string RepoRoot(string dir) =>
-        File.Exists(Path.Combine(dir, "VelriroPatchManager.slnx")) ? dir : RepoRoot(Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar))!);
 }
