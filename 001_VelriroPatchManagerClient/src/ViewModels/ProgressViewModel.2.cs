@@ -25,7 +25,12 @@ public class ProgressStep : ReactiveObject
     public ProgressStatus Status
     {
         get => _status;
-        set => this.RaiseAndSetIfChanged(ref _status, value);
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _status, value);
+            this.RaisePropertyChanged(nameof(StatusIcon));
+            this.RaisePropertyChanged(nameof(StatusColor));
+        }
     }
 
     public string Details
@@ -41,8 +46,7 @@ public class ProgressStep : ReactiveObject
     public bool HasDetails => !string.IsNullOrEmpty(Details);
 
     /// <summary>
-    /// StatusIcon and StatusColor depend on Status but are not re-raised when Status changes, so
-    /// bound views keep the values they first read.
+    /// StatusIcon and StatusColor depend on Status, which re-raises both when it changes.
     /// </summary>
     public string StatusIcon => Status switch
     {
