@@ -355,6 +355,9 @@ namespace Velriro.PatchManager.Client.ViewModels
                 _currentViewSubscription = progressVM.WhenAnyValue(x => x.IsCompleted)
                     .Subscribe(isCompleted => 
                     {
+                        // The patch run starts with this view and ends when IsCompleted turns
+                        // true; IsProcessing follows it and shows the footer Cancel meanwhile.
+                        SetProcessing(!isCompleted);
                         if (isCompleted)
                         {
                             CanGoNext = _currentStepIndex < NavigationSteps.Count - 1;
