@@ -27,29 +27,17 @@ namespace Velriro.PatchManager.Tests;
 /// </summary>
 public sealed class WizardTests : IDisposable
 {
-    private static readonly string Repo = FindRepo(AppContext.BaseDirectory);
     private readonly string _run = Directory.CreateTempSubdirectory("wizard-").FullName;
     private readonly string _cwd = Directory.GetCurrentDirectory();
 
     public WizardTests()
     {
-        var sample = Path.Combine(Repo, "stubs", "sample");
-        var install = Path.Combine(_run, "install", "FTK");
-        Directory.CreateDirectory(install);
-        foreach (var file in Directory.GetFiles(Path.Combine(sample, "install", "FTK")))
+        foreach (var (name, value) in Installer.SetUpSample(_run))
         {
-            File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
+            Environment.SetEnvironmentVariable(name, value);
         }
 
-        var hklm = Path.Combine(_run, "registry", "HKEY_LOCAL_MACHINE", "SOFTWARE", "Velriro", "FTK");
-        Directory.CreateDirectory(hklm);
-        File.WriteAllText(Path.Combine(hklm, "values.json"), $$"""{ "InstallDir": "{{install}}", "Version": "8.5.5.0" }""");
-        Directory.CreateDirectory(Path.Combine(_run, "services"));
-        File.WriteAllText(Path.Combine(_run, "services", "SampleModuleService.json"),
-            """{ "status": "Running", "canStop": true, "disabled": false, "dependentServices": [] }""");
-        Environment.SetEnvironmentVariable("REGISTRY_STUB_ROOT", Path.Combine(_run, "registry"));
-        Environment.SetEnvironmentVariable("SERVICES_STUB_ROOT", Path.Combine(_run, "services"));
-        Directory.SetCurrentDirectory(Path.Combine(sample, "patch"));
+        Directory.SetCurrentDirectory(Installer.SamplePatch);
     }
 
     public void Dispose()
@@ -274,7 +262,4 @@ public sealed class WizardTests : IDisposable
         Texts(window);
         return window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.DataContext is ModuleInfoViewModel).Select(t => t.Text).ToList();
     }
-
-    private static string FindRepo(string folder) =>
-        File.Exists(Path.Combine(folder, "VelriroPatchManager.slnx")) ? folder : FindRepo(Path.GetDirectoryName(folder)!);
 }
