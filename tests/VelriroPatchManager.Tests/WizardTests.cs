@@ -136,7 +136,9 @@ public sealed class WizardTests : IDisposable
         Assert.False(cancel.IsVisible);
 
         progress.IsCompleted = false;
+        progress.OverallProgress = 40;
         progress.Steps[1].Status = ProgressStatus.InProgress;
+        Assert.Equal(40, wizard.Progress);
         Assert.True(cancel.IsVisible);
         Assert.False(NextButton(window, wizard).IsEffectivelyEnabled);
         Assert.Contains("\uE9F3", Texts(window));

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using ReactiveUI;
+using System.Reactive.Disposables;
 using Microsoft.Extensions.Logging;
 using Velriro.PatchManager.Client.Core;
 using Velriro.PatchManager.Shared.Models;
@@ -352,7 +353,10 @@ namespace Velriro.PatchManager.Client.ViewModels
             {
                 // When IsCompleted turns true, CanGoNext is set directly without checking
                 // IsProcessing, so Next unlocks even if the processing flag is still set.
-                _currentViewSubscription = progressVM.WhenAnyValue(x => x.IsCompleted)
+                // The sidebar's progress bar follows the page's overall progress.
+                var progressSubscription = progressVM.WhenAnyValue(x => x.OverallProgress, x => x.CurrentOperation)
+                    .Subscribe(update => UpdateProgress(update.Item1, update.Item2));
+                _currentViewSubscription = new CompositeDisposable(progressSubscription, progressVM.WhenAnyValue(x => x.IsCompleted)
                     .Subscribe(isCompleted => 
                     {
                         // The patch run starts with this view and ends when IsCompleted turns
@@ -369,7 +373,7 @@ namespace Velriro.PatchManager.Client.ViewModels
                             // Store reference for completion step
                             _completedProgressViewModel = progressVM;
                         }
-                    });
+                    }));
             }
         }
 
