@@ -319,7 +319,7 @@ namespace Velriro.PatchManager.Client.Core
             var backupManager = new BackupManager(backupLogger, logger, hashCache);
             var processManager = new ProcessManager(processLogger, logger);
             
-            // 4 automatic retries plus 1 further attempt make the 5 this text promises.
+            // A first attempt and 4 retries make the 5 automatic attempts this text promises.
             logger.LogInfo("Configuring PatchEngine for SILENT MODE with 5 automatic retries per operation");
             
             // Create PatchEngine with silent mode configuration, no dialog services
