@@ -283,6 +283,7 @@ public sealed partial class PatchEngine : IDisposable
                 catch (ServiceControlException serviceEx)
                 {
                     _patchLogger.LogError(serviceEx, "Service start failed after all retries - initiating rollback");
+                    result.Errors.Add(new PatchError { ErrorCode = ErrorCodes.ServiceControlFailed, Message = serviceEx.Message });
 
                     // Report service-specific failure to GUI
                     progress?.Report(PatchProgress.Create($"SERVICE_START_FAILED: Service '{serviceEx.ServiceName}' failed to start", 92));
@@ -503,6 +504,10 @@ public sealed partial class PatchEngine : IDisposable
                 _logger.LogError(ex, "Patch application failed");
                 result.IsSuccess = false;
                 result.Message = "Patch failed: " + ex.Message;
+                if (ex is ServiceControlException)
+                {
+                    result.Errors.Add(new PatchError { ErrorCode = ErrorCodes.ServiceControlFailed, Message = ex.Message });
+                }
                 return result;
             }
             finally

@@ -180,8 +180,9 @@ namespace Velriro.PatchManager.Client.ViewModels
                 // Create progress callback to capture core activities with better mapping
                 var progressCallback = new Progress<PatchProgress>(update =>
                 {
-                    // Pass ALL messages to UpdateProgress for accurate tracking
-                    UpdateProgress(update.Message);
+                    // Pass ALL messages to UpdateProgress for accurate tracking; a module's report
+                    // arrives in the "Name: message" form that UpdateProgress reads
+                    UpdateProgress(update.ModuleName != null ? $"{update.ModuleName}: {update.Message}" : update.Message);
                     AddLogEntry(update.Message, Microsoft.Extensions.Logging.LogLevel.Information);
                 });
                 
