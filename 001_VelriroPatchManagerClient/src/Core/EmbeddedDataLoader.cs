@@ -254,7 +254,7 @@ namespace Velriro.PatchManager.Client.Core
 
                 var configuration = await JsonSerializer.DeserializeAsync<PatchConfiguration>(
                     entryStream,
-                    jsonOptions);
+                    jsonOptions).ConfigureAwait(false);
 
                 return configuration;
             }
@@ -312,8 +312,8 @@ namespace Velriro.PatchManager.Client.Core
         [Obsolete("Use LoadPatchConfigurationAsync for better performance")]
         public static PatchConfiguration? LoadPatchConfiguration(ILogger? logger = null)
         {
-            // Blocking on the async call can deadlock if it is used from a UI thread with a
-            // synchronization context.
+            // The async load resumes off the caller's synchronization context, so blocking on
+            // it from the UI thread does not deadlock.
             return LoadPatchConfigurationAsync(logger).GetAwaiter().GetResult();
         }
 
