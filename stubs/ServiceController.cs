@@ -2,6 +2,7 @@
 // into the program only where the build is not on Windows. Each service is a JSON file
 // <name>.json under the folder that the SERVICES_STUB_ROOT environment variable names:
 // { "status": "Running", "canStop": true, "disabled": false, "dependentServices": ["Other"] }.
+using System.ComponentModel;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -83,15 +84,18 @@ namespace System.ServiceProcess
         {
         }
 
+        /// <summary>
+        /// A missing service throws as on Windows, with ERROR_SERVICE_DOES_NOT_EXIST inside.
+        /// </summary>
         private ServiceState Load()
         {
             if (!File.Exists(FilePath))
             {
-                throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
+                throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.", new Win32Exception(1060));
             }
 
             return JsonSerializer.Deserialize<ServiceState>(File.ReadAllText(FilePath), Options)
-                ?? throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
+                ?? throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.", new Win32Exception(1060));
         }
 
         private void Save(ServiceState state)

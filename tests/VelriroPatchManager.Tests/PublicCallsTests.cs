@@ -88,6 +88,24 @@ public class PublicCallsTests
         Directory.Delete(root, true);
     }
 
+    [Fact]
+    public async Task ApplyPatchAsync_WithoutABackup_StartsTheStoppedServiceAgainWhenAModuleFails()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        foreach (var (name, value) in Installer.SetUpSample(root))
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
+        File.WriteAllText(Path.Combine(root, "install", "FTK", "settings.cfg"), "edited on site\n");
+
+        using var engine = ServiceContainer.GetPatchEngine(isSilentMode: true);
+        var result = await engine.ApplyPatchAsync(ZipWithFolderEntries(Path.Combine(Sample, "patch")), createBackup: false);
+
+        Assert.False(result.IsSuccess, result.Message);
+        Assert.Contains("\"Running\"", File.ReadAllText(Path.Combine(root, "services", "SampleModuleService.json")));
+        Directory.Delete(root, true);
+    }
+
     /// <summary>
     /// Zips a folder as `zip -r` does: every folder has an entry of its own.
     /// </summary>

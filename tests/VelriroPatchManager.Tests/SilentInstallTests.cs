@@ -76,6 +76,43 @@ public sealed class SilentInstallTests : IDisposable
         Assert.True(File.Exists(Install("legacy.dll")));
     }
 
+    [Fact]
+    public void Silent_WhenTheBackupFails_StartsTheStoppedServiceAgain()
+    {
+        Directory.CreateDirectory(Path.Combine(_run, "backup", "backup-manifest.json"));
+
+        var run = RunSilent();
+
+        Assert.True(run.ExitCode == 6, run.Output);
+        Assert.Contains("\"Running\"", File.ReadAllText(Path.Combine(_run, "services", "SampleModuleService.json")));
+        Assert.True(File.Exists(Install("legacy.dll")));
+    }
+
+    [Fact]
+    public void Silent_WhenTheServiceCannotBeRead_PatchesNothing()
+    {
+        File.WriteAllText(Path.Combine(_run, "services", "SampleModuleService.json"), "{ unreadable");
+
+        var run = RunSilent();
+
+        Assert.True(run.ExitCode == 7, run.Output);
+        Assert.True(File.Exists(Install("legacy.dll")));
+        Assert.False(File.Exists(Install("hotfix.dll")));
+    }
+
+    [Fact]
+    public void Silent_WithTheModuleIn32BitRegistryOnly_WritesTheNewVersionThere()
+    {
+        var software = Path.Combine(_run, "registry", "HKEY_LOCAL_MACHINE", "SOFTWARE");
+        Directory.CreateDirectory(Path.Combine(software, "WOW6432Node"));
+        Directory.Move(Path.Combine(software, "Velriro"), Path.Combine(software, "WOW6432Node", "Velriro"));
+
+        var run = RunSilent();
+
+        Assert.True(run.ExitCode == 0, run.Output);
+        Assert.Contains("\"8.5.6.1\"", File.ReadAllText(Path.Combine(software, "WOW6432Node", "Velriro", "FTK", "values.json")));
+    }
+
     public void Dispose()
     {
         File.Delete(_exe);

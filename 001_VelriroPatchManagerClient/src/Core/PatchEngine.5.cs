@@ -36,8 +36,15 @@ public sealed partial class PatchEngine : IDisposable
         {
             result.IsSuccess = false;
             result.Message = "Failed to open embedded patch data";
+            result.EndTime = DateTime.UtcNow;
             return result;
         }
+
+        // Declared outside the try blocks so that the catch blocks can still roll back, or start
+        // the services that were stopped, after a failure that no path below handled.
+        List<ModuleInfo> validModules = null;
+        List<string> stoppedServices = null;
+        BackupInfo backupInfo = null;
 
         try
         {
@@ -63,7 +70,7 @@ public sealed partial class PatchEngine : IDisposable
 
                 // Validate modules
                 progress?.Report(PatchProgress.Create("Validating modules...", 10));
-                var validModules = await ValidateModulesStreamingAsync(config, manifest);
+                validModules = await ValidateModulesStreamingAsync(config, manifest);
                 if (validModules.Count == 0)
                 {
                     result.IsSuccess = false;
@@ -83,7 +90,7 @@ public sealed partial class PatchEngine : IDisposable
                 // Stop all module services and terminate processes before patching
                 progress?.Report(PatchProgress.Create("Stopping all services...", 20));
                 _patchLogger.LogInfo("STEP 3: STOPPING ALL SERVICES BEFORE PATCHING...");
-                var stoppedServices = await StopAllServicesForModulesAsync(validModules,
+                stoppedServices = await StopAllServicesForModulesAsync(validModules,
                     new Progress<string>(msg => progress?.Report(PatchProgress.Create(msg, 20))));
 
                 progress?.Report(PatchProgress.Create("Terminating processes...", 25));
@@ -94,7 +101,6 @@ public sealed partial class PatchEngine : IDisposable
                     new Progress<string>(msg => progress?.Report(PatchProgress.Create(msg, 25))));
 
                 // Create backup if requested
-                BackupInfo backupInfo = null;
                 if (createBackup)
                 {
                     progress?.Report(PatchProgress.Create("Creating backup...", 27));
@@ -217,9 +223,9 @@ public sealed partial class PatchEngine : IDisposable
                         if (backupInfo == null)
                         {
                             // Without a backup, a failure leaves every module patched so far in
-                            // its new state. Services stopped earlier are not restarted on this
-                            // path.
+                            // its new state. The services stopped earlier are started again.
                             _patchLogger.LogWarning("No backup available (backup was skipped) - cannot roll back changes");
+                            await RecoverAfterFailureAsync(result, null, validModules, stoppedServices, null);
                             result.IsSuccess = false;
                             result.Message = $"Patch failed for module {module.Name}. No backup was created, so changes could not be rolled back.";
                             result.EndTime = DateTime.UtcNow;
@@ -497,6 +503,7 @@ public sealed partial class PatchEngine : IDisposable
                 _logger.LogWarning("Patch operation was cancelled");
                 result.IsSuccess = false;
                 result.Message = "Patch operation was cancelled by user";
+                await RecoverAfterFailureAsync(result, backupInfo, validModules, stoppedServices, null);
                 return result;
             }
             catch (Exception ex)
@@ -508,6 +515,7 @@ public sealed partial class PatchEngine : IDisposable
                 {
                     result.Errors.Add(new PatchError { ErrorCode = ErrorCodes.ServiceControlFailed, Message = ex.Message });
                 }
+                await RecoverAfterFailureAsync(result, backupInfo, validModules, stoppedServices, null);
                 return result;
             }
             finally
@@ -523,6 +531,31 @@ public sealed partial class PatchEngine : IDisposable
         {
             // Ensure the embedded stream is properly disposed
             patchStream?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Leaves no product down after a failure: with a backup, all modules are rolled back unless a
+    /// rollback already ran (the rollback starts their services again); without one, the services
+    /// that were stopped are started again. A service that then fails to start is logged. The
+    /// result is read only when there is a backup.
+    /// </summary>
+    private async Task RecoverAfterFailureAsync(PatchResult? result, BackupInfo? backupInfo,
+        List<ModuleInfo>? modules, List<string>? stoppedServices, IProgress<string>? progress)
+    {
+        if (backupInfo != null)
+        {
+            result!.RollbackResult ??= await RollbackChangesAsync(backupInfo, modules!, result.ModuleResults, progress);
+            return;
+        }
+
+        try
+        {
+            await StartAllServicesForModulesAsync(stoppedServices, progress);
+        }
+        catch (ServiceControlException serviceEx)
+        {
+            _patchLogger.LogError(serviceEx, "Services stopped for the patch could not be started again");
         }
     }
 

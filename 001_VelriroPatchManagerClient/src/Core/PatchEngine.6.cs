@@ -594,7 +594,8 @@ public sealed partial class PatchEngine : IDisposable
     /// Service names from all modules are merged into a set that ignores case, so a service shared
     /// by several modules is stopped only once. Blank names are ignored. Services that are not
     /// installed are skipped with a warning and are left out of the returned list, so they are not
-    /// restarted later. A failed stop propagates and ends the phase.
+    /// restarted later. A failed stop propagates and ends the phase, after the services stopped
+    /// before it are started again.
     /// </summary>
     private async Task<List<string>> StopAllServicesForModulesAsync(List<ModuleInfo> modules, IProgress<string>? progress)
     {
@@ -665,6 +666,7 @@ public sealed partial class PatchEngine : IDisposable
         catch (Exception ex)
         {
             _patchLogger.LogError(ex, "Failed to stop all services");
+            await RecoverAfterFailureAsync(null, null, modules, stoppedServices, progress);
             throw;
         }
     }

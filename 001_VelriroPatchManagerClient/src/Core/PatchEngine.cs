@@ -110,6 +110,11 @@ public sealed partial class PatchEngine : IDisposable
         {
             StartTime = DateTime.UtcNow
         };
+        // Declared outside the try so that the catch can still roll back, or start the services
+        // that were stopped, after a failure that no path below handled.
+        List<ModuleInfo>? validModules = null;
+        List<string>? stoppedServices = null;
+        BackupInfo? backupInfo = null;
 
         try
         {
@@ -127,7 +132,7 @@ public sealed partial class PatchEngine : IDisposable
             // Step 2: Detect installed modules
             _patchLogger.LogInfo("STEP 2: DETECTING INSTALLED MODULES...");
             progress?.Report("Detecting installed modules...");
-            var (modulesValid, validationError, validModules) = await ValidateModulesAsync(config, manifest);
+            (var modulesValid, var validationError, validModules) = await ValidateModulesAsync(config, manifest);
             if (!modulesValid)
             {
                 _patchLogger.LogError(new Exception(validationError), "Module validation failed");
@@ -147,7 +152,7 @@ public sealed partial class PatchEngine : IDisposable
             // Step 3: Stop all services and terminate processes BEFORE any backup or patching
             // This ensures all files are unlocked and ready for both backup and patching
             _patchLogger.LogInfo("STEP 3: STOPPING ALL SERVICES BEFORE PATCHING...");
-            var stoppedServices = await StopAllServicesForModulesAsync(
+            stoppedServices = await StopAllServicesForModulesAsync(
                 validModules, 
                 progress);
 
@@ -158,7 +163,6 @@ public sealed partial class PatchEngine : IDisposable
                 progress);
 
             // Step 5: Create backup if enabled (now all files are free for backup operations)
-            BackupInfo? backupInfo = null;
             if (createBackup)
             {
                 _patchLogger.LogInfo("STEP 5: CREATING BACKUP OF EXISTING FILES AND DIRECTORIES...");
@@ -359,9 +363,10 @@ public sealed partial class PatchEngine : IDisposable
                     }
                     else
                     {
-                        // No backup was created - cannot rollback
+                        // No backup was created - cannot rollback, but the stopped services start again
                         progress?.Report("Patch failed - no rollback available (backup was not enabled)");
                         _patchLogger.LogWarning("Patch failed but no backup was created - cannot rollback changes");
+                        await RecoverAfterFailureAsync(result, null, validModules, stoppedServices, progress);
                         result.IsSuccess = false;
                         result.Message = $"Patch failed for module {module.Name}. No rollback was performed because backup was not enabled. " +
                             (patchedModules.Count > 0 ? $"Successfully patched modules ({string.Join(", ", patchedModules)}) remain intact." : "");
@@ -602,6 +607,7 @@ public sealed partial class PatchEngine : IDisposable
                 Message = ex.Message,
                 ExceptionDetails = ex.ToString()
             });
+            await RecoverAfterFailureAsync(result, backupInfo, validModules, stoppedServices, progress);
             
             // Log failure and summary
             result.EndTime = DateTime.UtcNow;

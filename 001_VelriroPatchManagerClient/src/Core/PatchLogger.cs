@@ -357,8 +357,7 @@ public sealed class PatchLogger : IPatchLogger, IDisposable
         
         _logger.Information("================================================================================");
         _logger.Information("");        _logger.Information("TIMING INFORMATION:");
-        // "mm\:ss" drops hours, so a 1h05m run prints as "05:00".
-        _logger.Information("   Duration: {Duration:mm\\:ss}", duration);
+        _logger.Information("   Duration: {Duration:hh\\:mm\\:ss}", duration);
         // These two times are printed as given, with no conversion.
         _logger.Information("   Started: {StartTime:yyyy-MM-dd HH:mm:ss}", result.StartTime);
         _logger.Information("   Finished: {EndTime:yyyy-MM-dd HH:mm:ss}", result.EndTime);

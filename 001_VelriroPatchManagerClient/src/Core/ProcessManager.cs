@@ -143,10 +143,8 @@ public sealed class ProcessManager : IDisposable
                                 }
                                 else
                                 {
-                                    // This exception is excluded by the catch filters below. It
-                                    // therefore aborts the whole loop at once, and the remaining
-                                    // instances are disposed only on unwind of their own
-                                    // iteration.
+                                    // Collected by the catch below like any other failure, so
+                                    // the remaining instances are still tried and disposed.
                                     throw new ProcessTerminationException(processName, processId, 
                                         "Process did not terminate within timeout period");
                                 }
@@ -158,11 +156,10 @@ public sealed class ProcessManager : IDisposable
                             successCount++;
                         }
                     }
-                    catch (Exception ex) when (ex is not ProcessTerminationException)
+                    catch (Exception ex)
                     {
-                        // The filter lets ProcessTerminationException pass through. Every other
-                        // per-instance failure is collected, so the remaining instances are still
-                        // tried.
+                        // Every per-instance failure is collected, so the remaining instances are
+                        // still tried.
                         _logger.LogError(ex, "Failed to terminate process instance (PID: {ProcessId})", process.Id);
                         _patchLogger.LogError(ex, $"Failed to terminate {processName} (PID: {process.Id})");
                         exceptions.Add(ex);
@@ -274,9 +271,8 @@ public sealed class ProcessManager : IDisposable
     {
         lock (_lockObject)
         {
-            // This returns a wrapper over the live list and not a copy. Later additions show
-            // through it, and reading it outside the lock races with additions.
-            return _terminatedProcessIds.AsReadOnly();
+            // A copy, so that reading it outside the lock does not race with additions.
+            return _terminatedProcessIds.ToList().AsReadOnly();
         }
     }
 

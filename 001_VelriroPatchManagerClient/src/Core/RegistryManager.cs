@@ -499,9 +499,10 @@ namespace Velriro.PatchManager.Client.Core
                     return false;
                 }
 
-                // Only the 64-bit view path is written here, even though detection may have found
-                // the module through the 32-bit path.
-                var success = TryUpdateVersionInRegistry(versionConfig.RegistryPath, versionConfig.KeyName, newVersion);
+                // The 64-bit view path is written first and the 32-bit path when that key is
+                // missing, as detection reads them.
+                var success = TryUpdateVersionInRegistry(versionConfig.RegistryPath, versionConfig.KeyName, newVersion) ||
+                    TryUpdateVersionInRegistry(versionConfig.GetEffectiveRegistryPath32(), versionConfig.GetEffectiveKeyName32(), newVersion);
                 if (success)
                 {
                     _logger.LogInformation("Successfully updated version in registry for module {Module}", moduleName);

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
@@ -31,6 +32,10 @@ public sealed class ServiceController : IDisposable
     /// first stops dependents can take a multiple of it.
     /// </summary>
     private readonly TimeSpan _defaultTimeout = TimeSpan.FromMinutes(2);
+    /// <summary>
+    /// ERROR_SERVICE_DOES_NOT_EXIST, the Win32 error inside the exception for a missing service.
+    /// </summary>
+    private const int ServiceDoesNotExist = 1060;
 
     public ServiceController(ILogger<ServiceController> logger, IPatchLogger patchLogger)
     {
@@ -101,6 +106,7 @@ public sealed class ServiceController : IDisposable
                 // out only logs a warning and does not stop the main service from being stopped.
                 foreach (var dependent in dependentServices)
                 {
+                    using var dependentController = dependent;
                     if (dependent.Status != ServiceControllerStatus.Stopped)
                     {
                         _logger.LogInformation("Stopping dependent service: {Service}", dependent.ServiceName);
@@ -253,7 +259,9 @@ public sealed class ServiceController : IDisposable
     }
 
     /// <summary>
-    /// Gets or creates a controller as a side effect, so the name is cached if it exists.
+    /// Gets or creates a controller as a side effect, so the name is cached if it exists. A lookup
+    /// error other than a missing service, such as a denied access, counts as existing, so that
+    /// the stop or start that follows reports it.
     /// </summary>
     public bool ServiceExists(string serviceName)
     {
@@ -266,7 +274,7 @@ public sealed class ServiceController : IDisposable
         }
         catch
         {
-            return false;
+            return true;
         }
     }
 
@@ -289,20 +297,29 @@ public sealed class ServiceController : IDisposable
 
             var controller = new System.ServiceProcess.ServiceController(serviceName);
             // Reading Status makes the service manager look up the service, so a missing name
-            // fails here and is never cached.
-            _ = controller.Status; // This will throw if service doesn't exist
+            // fails here and is never cached; the controller is then disposed.
+            try
+            {
+                _ = controller.Status; // This will throw if service doesn't exist
+            }
+            catch
+            {
+                controller.Dispose();
+                throw;
+            }
             _controllers[serviceName] = controller;
             return controller;
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException ex) when (ex.InnerException is Win32Exception { NativeErrorCode: ServiceDoesNotExist })
         {
-            // Service doesn't exist or not accessible
+            // Service doesn't exist
             return null;
         }
         catch (Exception ex)
         {
+            // Any other lookup error, such as a denied access, is not a missing service
             _logger.LogError(ex, "Error creating service controller for {Service}", serviceName);
-            return null;
+            throw;
         }
     }
 
@@ -391,8 +408,8 @@ public sealed class ServiceController : IDisposable
         {
             try
             {
-                // Dependent controllers from DependentServices are not in this cache and are not
-                // disposed here.
+                // Dependent controllers from DependentServices are not in this cache; StopServiceAsync
+                // disposes them.
                 controller?.Dispose();
             }
             catch
