@@ -19,7 +19,8 @@ public sealed class BackupManager
     private readonly JsonSerializerOptions _jsonOptions;
     /// <summary>
     /// Shared by every operation on this instance and guarded by the lock below, because skips can
-    /// be recorded during both backup and restore.
+    /// be recorded during both backup and restore. Each backup clears it when it starts, so its
+    /// summary lists only its own skips.
     /// </summary>
     private readonly List<string> _skippedBackupFiles = new();
     private readonly object _skippedBackupLock = new();
@@ -46,6 +47,11 @@ public sealed class BackupManager
         _patchLogger.LogInfo("==== BACKUP OPERATION STARTED ====");
         _patchLogger.LogInfo("Files to backup: {0}", fileInfos.Count);
 
+        lock (_skippedBackupLock)
+        {
+            _skippedBackupFiles.Clear();
+        }
+
         // Generate backup location if not provided
         if (backupLocation == null)
         {
@@ -55,7 +61,8 @@ public sealed class BackupManager
         _patchLogger.LogInfo("Backup location: {0}", backupLocation);
 
         // Create backup directory
-        if (!Directory.Exists(backupLocation))
+        var createdBackupLocation = !Directory.Exists(backupLocation);
+        if (createdBackupLocation)
         {
             Directory.CreateDirectory(backupLocation);
             _patchLogger.LogInfo("Created backup directory: {0}", backupLocation);
@@ -108,8 +115,8 @@ public sealed class BackupManager
                 var fileInfo_disk = new FileInfo(fileInfo.TargetPath);
                 _patchLogger.LogDebug("Processing backup for: {0} (Size: {1} bytes)", fileInfo.TargetPath, fileInfo_disk.Length);
 
-                // A null result means the copy or hash check failed; the file is left out of the
-                // manifest and the backup goes on, so one bad file does not abort the batch.
+                // A null result means the copy or hash check failed; rollback could not restore
+                // that file, so the whole backup fails.
                 var backupFile = await BackupSingleFileAsync(fileInfo, backupLocation);
                 if (backupFile != null)
                 {
@@ -125,6 +132,7 @@ public sealed class BackupManager
                     // The exception is made up only to satisfy the logger signature; the real
                     // cause was logged inside BackupSingleFileAsync.
                     _patchLogger.LogError(new Exception("Backup failed"), "Failed to backup file: " + fileInfo.TargetPath);
+                    throw new IOException("Failed to backup file: " + fileInfo.TargetPath);
                 }
             }
 
@@ -174,10 +182,10 @@ public sealed class BackupManager
             _logger.LogError(ex, "Failed to create backup");
             _patchLogger.LogError(ex, "Backup operation failed");
 
-            // Cleanup partial backup
+            // Cleanup partial backup, only in a folder this call created
             try
             {
-                if (Directory.Exists(backupLocation))
+                if (createdBackupLocation && Directory.Exists(backupLocation))
                 {
                     _patchLogger.LogInfo("Cleaning up partial backup directory: {0}", backupLocation);
                     Directory.Delete(backupLocation, true);
@@ -210,6 +218,11 @@ public sealed class BackupManager
         _patchLogger.LogInfo("==== BACKUP OPERATION STARTED ====");
         _patchLogger.LogInfo("Files to backup: {0}", files.Count);
 
+        lock (_skippedBackupLock)
+        {
+            _skippedBackupFiles.Clear();
+        }
+
         // Generate backup location if not provided
         if (backupLocation == null)
         {
@@ -219,7 +232,8 @@ public sealed class BackupManager
         _patchLogger.LogInfo("Backup location: {0}", backupLocation);
 
         // Create backup directory
-        if (!Directory.Exists(backupLocation))
+        var createdBackupLocation = !Directory.Exists(backupLocation);
+        if (createdBackupLocation)
         {
             Directory.CreateDirectory(backupLocation);
             _patchLogger.LogInfo("Created backup directory: {0}", backupLocation);
@@ -265,6 +279,7 @@ public sealed class BackupManager
                 else
                 {
                     _patchLogger.LogError(new Exception("Backup failed"), "Failed to backup file: " + sourcePath);
+                    throw new IOException("Failed to backup file: " + sourcePath);
                 }
             }
 
@@ -314,10 +329,10 @@ public sealed class BackupManager
             _logger.LogError(ex, "Failed to create backup");
             _patchLogger.LogError(ex, "Backup operation failed");
 
-            // Cleanup partial backup
+            // Cleanup partial backup, only in a folder this call created
             try
             {
-                if (Directory.Exists(backupLocation))
+                if (createdBackupLocation && Directory.Exists(backupLocation))
                 {
                     _patchLogger.LogInfo("Cleaning up partial backup directory: {0}", backupLocation);
                     Directory.Delete(backupLocation, true);
@@ -537,6 +552,11 @@ public sealed class BackupManager
         _patchLogger.LogInfo("==== DIRECTORY BACKUP OPERATION STARTED ====");
         _patchLogger.LogInfo("Directories to backup: {0}", directories.Count);
 
+        lock (_skippedBackupLock)
+        {
+            _skippedBackupFiles.Clear();
+        }
+
         // Generate backup location if not provided
         if (backupLocation == null)
         {
@@ -546,7 +566,8 @@ public sealed class BackupManager
         _patchLogger.LogInfo("Backup location: {0}", backupLocation);
 
         // Create backup directory
-        if (!Directory.Exists(backupLocation))
+        var createdBackupLocation = !Directory.Exists(backupLocation);
+        if (createdBackupLocation)
         {
             Directory.CreateDirectory(backupLocation);
             _patchLogger.LogInfo("Created backup directory: {0}", backupLocation);
@@ -631,10 +652,10 @@ public sealed class BackupManager
             _logger.LogError(ex, "Failed to create directory backup");
             _patchLogger.LogError(ex, "Directory backup operation failed");
 
-            // Cleanup partial backup
+            // Cleanup partial backup, only in a folder this call created
             try
             {
-                if (Directory.Exists(backupLocation))
+                if (createdBackupLocation && Directory.Exists(backupLocation))
                 {
                     _patchLogger.LogInfo("Cleaning up partial backup directory: {0}", backupLocation);
                     Directory.Delete(backupLocation, true);
@@ -719,6 +740,7 @@ public sealed class BackupManager
             {
                 _logger.LogError(ex, "Failed to backup file from directory: {Path}", file.FullName);
                 _patchLogger.LogError(ex, "Failed to backup file from directory: " + file.FullName);
+                throw;
             }
         }
 
@@ -742,8 +764,8 @@ public sealed class BackupManager
         {
             _logger.LogInformation("Restoring directory from backup: {Backup} -> {Target}", backupDirPath, targetDirPath);
 
-            // Remove existing directory if it exists
-            if (Directory.Exists(targetDirPath))
+            // Remove existing directory if it exists, once the backup folder is known to be there
+            if (Directory.Exists(targetDirPath) && Directory.Exists(backupDirPath))
             {
                 Directory.Delete(targetDirPath, true);
                 _patchLogger.LogInfo("Removed existing directory: {0}", targetDirPath);
@@ -757,7 +779,10 @@ public sealed class BackupManager
             }
 
             // Copy backup files to target location
-            await CopyDirectoryAsync(backupDirPath, targetDirPath);
+            if (!await CopyDirectoryAsync(backupDirPath, targetDirPath))
+            {
+                return false;
+            }
 
             _patchLogger.LogInfo("Successfully restored directory: {0}", targetDirPath);
             return true;
@@ -771,11 +796,12 @@ public sealed class BackupManager
     }
 
     /// <summary>
-    /// Recursively copies a directory, skipping locked font files
+    /// Recursively copies a directory, skipping locked font files; false when another file failed
     /// </summary>
-    private async Task CopyDirectoryAsync(string sourceDir, string targetDir)
+    private async Task<bool> CopyDirectoryAsync(string sourceDir, string targetDir)
     {
         Directory.CreateDirectory(targetDir);
+        var success = true;
 
         foreach (var file in Directory.GetFiles(sourceDir))
         {
@@ -783,8 +809,7 @@ public sealed class BackupManager
             {
                 var fileName = Path.GetFileName(file);
                 var targetFile = Path.Combine(targetDir, fileName);
-                // Overwrite is allowed, and per-file errors are logged but not reported, so this
-                // method can return true with files missing.
+                // Overwrite is allowed; a failed file is logged and the rest are still copied.
                 File.Copy(file, targetFile, true);
             }
             catch (Exception ex) when (IsFileLockedException(ex) && IsFontFile(file))
@@ -796,6 +821,7 @@ public sealed class BackupManager
             {
                 _logger.LogError(ex, "Failed to copy file during restore: {Path}", file);
                 _patchLogger.LogError(ex, "Failed to copy file during restore: " + file);
+                success = false;
             }
         }
 
@@ -803,8 +829,10 @@ public sealed class BackupManager
         {
             var dirName = Path.GetFileName(dir);
             var targetSubDir = Path.Combine(targetDir, dirName);
-            await CopyDirectoryAsync(dir, targetSubDir);
+            success &= await CopyDirectoryAsync(dir, targetSubDir);
         }
+
+        return success;
     }
 
     /// <summary>
@@ -816,7 +844,7 @@ public sealed class BackupManager
 
         // Keyed by BackupPath, so two entries that resolve to the same backup file make
         // ToDictionary throw. That escapes to the caller's catch, which deletes the whole backup
-        // directory.
+        // directory when that call created it.
         var fileHashPairs = backupInfo.BackedUpFiles
             .Where(f => !string.IsNullOrEmpty(f.BackupPath))  // Skip files with no backup (skipped font files)
             .ToDictionary(f => f.BackupPath, f => f.Hash);
