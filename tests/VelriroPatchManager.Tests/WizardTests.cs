@@ -14,6 +14,7 @@ using Velriro.PatchManager.Client;
 using Velriro.PatchManager.Client.Services;
 using Velriro.PatchManager.Client.ViewModels;
 using Velriro.PatchManager.Client.Views;
+using Velriro.PatchManager.Shared.Models;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(Velriro.PatchManager.Tests.WizardTests))]
@@ -152,21 +153,35 @@ public sealed class WizardTests : IDisposable
         Assert.True(NextButton(window, wizard).IsEffectivelyEnabled);
     }
 
-    /// <summary>The run above ends without a PatchResult, so the page shows the result the wizard builds then.</summary>
+    /// <summary>
+    /// The run above ends without a PatchResult and before any backup, so the page shows the result
+    /// the wizard builds then, without a backup.
+    /// </summary>
     [AvaloniaFact]
-    public async Task Completion_ShowsTheResultAndLocationsAndCopiesThem()
+    public async Task Completion_ShowsTheResultWithoutABackupAfterARunThatMadeNone()
     {
-        var (window, wizard) = await ToConfiguration();
-        await Next(window, wizard);
-        await Next(window, wizard);
-        var completion = Assert.IsType<CompletionViewModel>(wizard.CurrentView);
+        var (window, completion) = await ToCompletion();
 
         var texts = Texts(window);
         Assert.Contains("Installation Failed!", texts);
         Assert.Contains(completion.InstallationTime, texts);
-        Assert.Contains(Path.Combine(_run, "backup"), texts);
+        Assert.DoesNotContain(Path.Combine(_run, "backup"), texts);
         Assert.Contains(completion.LogFolderLocation, texts);
+    }
 
+    [AvaloniaFact]
+    public async Task Completion_ShowsAResultSetWhileItIsShownAndCopiesItsLocations()
+    {
+        var (window, completion) = await ToCompletion();
+        var end = DateTime.Now;
+
+        completion.SetResult(new PatchResult { IsSuccess = true, StartTime = end.AddSeconds(-307), EndTime = end,
+            BackupInfo = new BackupInfo { BackupLocation = Path.Combine(_run, "backup") } });
+
+        var texts = Texts(window);
+        Assert.Contains("Installation Complete!", texts);
+        Assert.Contains("5m 7s", texts);
+        Assert.Contains(Path.Combine(_run, "backup"), texts);
         foreach (var (command, expected) in new[]
                  { (completion.CopyBackupLocationCommand, Path.Combine(_run, "backup")), (completion.CopyLogLocationCommand, completion.LogFolderLocation) })
         {
@@ -224,6 +239,14 @@ public sealed class WizardTests : IDisposable
         await Next(window, wizard);
         Single<TextBox>(Single<ConfigurationView>(window)).Text = Path.Combine(_run, "backup");
         return (window, wizard);
+    }
+
+    private async Task<(MainWindow, CompletionViewModel)> ToCompletion()
+    {
+        var (window, wizard) = await ToConfiguration();
+        await Next(window, wizard);
+        await Next(window, wizard);
+        return (window, Assert.IsType<CompletionViewModel>(wizard.CurrentView));
     }
 
     private static void Click(Button button)

@@ -337,16 +337,16 @@ namespace Velriro.PatchManager.Client.ViewModels
             CompletionTime = result.EndTime;
             TotalDuration = result.Duration;
 
-            // The icon, colour, title and subtitle have no setter of their own, so nothing else
-            // tells the view that they changed after IsSuccessful was set.
+            // The icon, colour, title, subtitle and the time and duration texts have no setter of
+            // their own, so nothing else tells the view that they changed after IsSuccessful,
+            // CompletionTime and TotalDuration were set.
             this.RaisePropertyChanged(nameof(ResultIcon));
             this.RaisePropertyChanged(nameof(ResultColor));
             this.RaisePropertyChanged(nameof(PageTitle));
             this.RaisePropertyChanged(nameof(PageSubtitle));
-            this.RaisePropertyChanged(nameof(BackupCreated));
-            this.RaisePropertyChanged(nameof(BackupFolderLocation));
-            this.RaisePropertyChanged(nameof(LogFolderLocation));
-            this.RaisePropertyChanged(nameof(RestoreInstallerLocation));
+            this.RaisePropertyChanged(nameof(CompletionTimeText));
+            this.RaisePropertyChanged(nameof(TotalDurationText));
+            this.RaisePropertyChanged(nameof(InstallationTime));
 
             // A backup counts as created only when there is a non-empty location. Otherwise the
             // location is cleared, so the copy command has nothing to copy.
@@ -360,6 +360,9 @@ namespace Velriro.PatchManager.Client.ViewModels
                 BackupLocation = string.Empty;
                 BackupCreated = false;
             }
+            this.RaisePropertyChanged(nameof(BackupCreated));
+            this.RaisePropertyChanged(nameof(BackupFolderLocation));
+            this.RaisePropertyChanged(nameof(RestoreInstallerLocation));
 
             // One PatchResult is treated as one patch, so this is 1 on every call.
             PatchesApplied = 1;
@@ -415,6 +418,7 @@ namespace Velriro.PatchManager.Client.ViewModels
                 "Logs",
                 "PatchLogs",
                 $"patch-client-{CompletionTime:yyyyMMdd}.log");
+            this.RaisePropertyChanged(nameof(LogFolderLocation));
 
             // The list is cleared so that a repeated call never mixes suggestions from two
             // results.

@@ -256,8 +256,10 @@ namespace Velriro.PatchManager.Client.ViewModels
                     Errors = new System.Collections.Generic.List<PatchError>()
                 };
 
-                // Add backup info if backup was created
-                if (_configurationViewModel?.CreateBackup == true && !string.IsNullOrWhiteSpace(_configurationViewModel.BackupPath))
+                // Add backup info if backup was created: the Progress page saw its "Creating
+                // backup" step (index 2) complete, not only a backup asked for in Configuration
+                if (_completedProgressViewModel.Steps[2].Status == ProgressStatus.Completed &&
+                    _configurationViewModel?.CreateBackup == true && !string.IsNullOrWhiteSpace(_configurationViewModel.BackupPath))
                 {
                     mockResult.BackupInfo = new BackupInfo
                     {
