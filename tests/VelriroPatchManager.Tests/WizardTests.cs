@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
@@ -97,6 +98,21 @@ public sealed class WizardTests : IDisposable
         Assert.Equal("Version 8.4.0.0", ModuleRow(window)[2]);
         Assert.False(((ModuleDetectionViewModel)wizard.CurrentView).HasCompatibleModules);
         Assert.False(NextButton(window, wizard).IsEffectivelyEnabled);
+    }
+
+    /// <summary>A configuration given while the page's own first scan runs is scanned after that scan.</summary>
+    [AvaloniaFact]
+    public async Task Detection_ScansAConfigurationGivenDuringTheFirstScanAfterIt()
+    {
+        var (window, wizard) = Start();
+        ((WelcomeViewModel)wizard.CurrentView).IsLicenseAccepted = true;
+        Click(NextButton(window, wizard));
+        var detection = Assert.IsType<ModuleDetectionViewModel>(wizard.CurrentView);
+
+        await detection.UpdateConfigurationAsync(JsonSerializer.Deserialize<PatchConfiguration>(
+            File.ReadAllText("patch-config.json"), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!);
+
+        Assert.Equal(["\uE73E", "FTK", "Version 8.5.5.0", "Module is compatible with this patch", "\uE73E"], ModuleRow(window));
     }
 
     [AvaloniaFact]

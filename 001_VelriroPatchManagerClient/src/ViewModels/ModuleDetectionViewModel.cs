@@ -28,6 +28,7 @@ namespace Velriro.PatchManager.Client.ViewModels
         private bool _showDetailedResults;
         private bool _isIndeterminate = true;
         private string _logFilePath = string.Empty;
+        private readonly Task _initialScan;
 
         /// <summary>
         /// Collection of detected modules for DataGrid display
@@ -64,12 +65,12 @@ namespace Velriro.PatchManager.Client.ViewModels
             
             // Both commands run the same scan and share the same canExecute condition, so they
             // behave identically. The constructor also starts a scan on its own without awaiting
-            // it.
+            // it; UpdateConfigurationAsync awaits that scan before it starts its own.
             RefreshCommand = ReactiveCommand.CreateFromTask(ScanSystemAsync, 
                 this.WhenAnyValue(x => x.IsScanning).Select(scanning => !scanning));
 
             // Automatically start scanning on creation
-            _ = ScanSystemAsync();
+            _initialScan = ScanSystemAsync();
         }
 
         /// <summary>
@@ -79,6 +80,9 @@ namespace Velriro.PatchManager.Client.ViewModels
         public async Task UpdateConfigurationAsync(PatchConfiguration patchConfiguration)
         {
             ArgumentNullException.ThrowIfNull(patchConfiguration, nameof(patchConfiguration));
+            
+            // The constructor's scan is finished first, so two scans never fill the same lists
+            await _initialScan;
             
             // The configuration is stored before the re-scan, because step 5 reads
             // _patchConfiguration to look up version ranges.
@@ -191,6 +195,7 @@ namespace Velriro.PatchManager.Client.ViewModels
                 StatusMessage = "Scanning system for Velriro Forensic Tools modules...";
                 
                 // Clear previous results
+                HasCompatibleModules = false;
                 DetectedModules.Clear();
                 // Both collections are emptied at the start of every scan, so repeated scans
                 // replace earlier results instead of appending to them.
