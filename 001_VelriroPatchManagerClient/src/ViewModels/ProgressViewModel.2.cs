@@ -36,12 +36,15 @@ public class ProgressStep : ReactiveObject
     public string Details
     {
         get => _details;
-        set => this.RaiseAndSetIfChanged(ref _details, value);
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _details, value);
+            this.RaisePropertyChanged(nameof(HasDetails));
+        }
     }
 
     /// <summary>
-    /// HasDetails is computed from Details but raises no change notification of its own, so a
-    /// binding to it does not refresh when Details changes after the first read.
+    /// HasDetails is computed from Details, which re-raises it when it changes.
     /// </summary>
     public bool HasDetails => !string.IsNullOrEmpty(Details);
 
@@ -114,7 +117,14 @@ public class ModuleStepProgress : ReactiveObject
     public ProgressStatus Status
     {
         get => _status;
-        set => this.RaiseAndSetIfChanged(ref _status, value);
+        set
+        {
+            // IsVisible, StatusIcon and StatusColor depend on the status, so each is re-announced.
+            this.RaiseAndSetIfChanged(ref _status, value);
+            this.RaisePropertyChanged(nameof(IsVisible));
+            this.RaisePropertyChanged(nameof(StatusIcon));
+            this.RaisePropertyChanged(nameof(StatusColor));
+        }
     }
 
     private string _details = string.Empty;
@@ -277,8 +287,7 @@ public class ModuleProgress : ReactiveObject
             // Pseudo-modules have different status messages
             if (IsPseudoModule)
             {
-                // There is no Warning case here or in the regular switch. A warned module without
-                // the rollback flag falls through to "Pending".
+                // A warned module shows its warning message here too, as in the regular switch.
                 return OverallStatus switch
                 {
                     ProgressStatus.Pending => "Waiting to start...",
@@ -287,6 +296,7 @@ public class ModuleProgress : ReactiveObject
                         : "Stopping services...",
                     ProgressStatus.Completed => HasItemsToShow ? $"Completed - {UpdatedItemsText}" : "Completed",
                     ProgressStatus.Failed => "Operation failed",
+                    ProgressStatus.Warning => _warningMessage,
                     _ => "Pending"
                 };
             }
@@ -298,6 +308,7 @@ public class ModuleProgress : ReactiveObject
                 ProgressStatus.InProgress => "Installing patch...",
                 ProgressStatus.Completed => HasItemsToShow ? $"Successfully completed - {UpdatedItemsText}" : "Successfully completed",
                 ProgressStatus.Failed => "Installation failed",
+                ProgressStatus.Warning => _warningMessage,
                 _ => "Pending"
             };
         }
