@@ -298,12 +298,13 @@ namespace Velriro.PatchManager.Client.Views
                 // Ensure window is positioned correctly on screen (prevent off-screen positioning)
                 var position = Position;
                 // Setting WindowStartupLocation after the window is shown does not move it by
-                // itself. Only the property value changes here.
+                // itself, so the position is also set to the centre of the working area.
                 if (position.X < workingArea.X || position.Y < workingArea.Y ||
                     position.X + Width > workingArea.Right || position.Y + Height > workingArea.Bottom)
                 {
                     // Force recentering to ensure it's visible
                     WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                    Position = workingArea.CenterRect(new PixelRect(PixelSize.FromSize(new Size(Width, Height), screen.Scaling))).Position;
                 }
             }
         }
