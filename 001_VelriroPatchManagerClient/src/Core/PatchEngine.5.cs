@@ -225,7 +225,7 @@ public sealed partial class PatchEngine : IDisposable
                             // Without a backup, a failure leaves every module patched so far in
                             // its new state. The services stopped earlier are started again.
                             _patchLogger.LogWarning("No backup available (backup was skipped) - cannot roll back changes");
-                            await RecoverAfterFailureAsync(result, null, validModules, stoppedServices, null);
+                            await RestartStoppedServicesAsync(stoppedServices, null);
                             result.IsSuccess = false;
                             result.Message = $"Patch failed for module {module.Name}. No backup was created, so changes could not be rolled back.";
                             result.EndTime = DateTime.UtcNow;
@@ -537,18 +537,25 @@ public sealed partial class PatchEngine : IDisposable
     /// <summary>
     /// Leaves no product down after a failure: with a backup, all modules are rolled back unless a
     /// rollback already ran (the rollback starts their services again); without one, the services
-    /// that were stopped are started again. A service that then fails to start is logged. The
-    /// result is read only when there is a backup.
+    /// that were stopped are started again.
     /// </summary>
-    private async Task RecoverAfterFailureAsync(PatchResult? result, BackupInfo? backupInfo,
+    private async Task RecoverAfterFailureAsync(PatchResult result, BackupInfo? backupInfo,
         List<ModuleInfo>? modules, List<string>? stoppedServices, IProgress<string>? progress)
     {
         if (backupInfo != null)
         {
-            result!.RollbackResult ??= await RollbackChangesAsync(backupInfo, modules!, result.ModuleResults, progress);
+            result.RollbackResult ??= await RollbackChangesAsync(backupInfo, modules!, result.ModuleResults, progress);
             return;
         }
 
+        await RestartStoppedServicesAsync(stoppedServices, progress);
+    }
+
+    /// <summary>
+    /// Starts again the services stopped for the patch; a service that fails to start is logged.
+    /// </summary>
+    private async Task RestartStoppedServicesAsync(List<string>? stoppedServices, IProgress<string>? progress)
+    {
         try
         {
             await StartAllServicesForModulesAsync(stoppedServices, progress);

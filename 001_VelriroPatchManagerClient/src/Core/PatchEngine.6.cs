@@ -666,7 +666,7 @@ public sealed partial class PatchEngine : IDisposable
         catch (Exception ex)
         {
             _patchLogger.LogError(ex, "Failed to stop all services");
-            await RecoverAfterFailureAsync(null, null, modules, stoppedServices, progress);
+            await RestartStoppedServicesAsync(stoppedServices, progress);
             throw;
         }
     }

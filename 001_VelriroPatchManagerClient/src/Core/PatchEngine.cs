@@ -366,7 +366,7 @@ public sealed partial class PatchEngine : IDisposable
                         // No backup was created - cannot rollback, but the stopped services start again
                         progress?.Report("Patch failed - no rollback available (backup was not enabled)");
                         _patchLogger.LogWarning("Patch failed but no backup was created - cannot rollback changes");
-                        await RecoverAfterFailureAsync(result, null, validModules, stoppedServices, progress);
+                        await RestartStoppedServicesAsync(stoppedServices, progress);
                         result.IsSuccess = false;
                         result.Message = $"Patch failed for module {module.Name}. No rollback was performed because backup was not enabled. " +
                             (patchedModules.Count > 0 ? $"Successfully patched modules ({string.Join(", ", patchedModules)}) remain intact." : "");
